@@ -1,0 +1,7 @@
+namespace RTLS.Api.Helpers
+{
+    public class AppSettings
+    {
+        public string Secret { get; set; }
+    }
+}
