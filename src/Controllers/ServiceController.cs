@@ -184,7 +184,7 @@ namespace RTLS.Api.Controllers
             // Each entry's User is cleared of email, password hash, salt and token before the
             // response is sent. This assumes every entry has its User loaded, since a null User
             // would throw here.
-            foreach (SystemLog list2 in list.Result)
+            foreach (SystemLog list2 in (IEnumerable<SystemLog>)list.Result)
             {
                 list2.User.Email = null;
                 list2.User.PasswordHash = null;

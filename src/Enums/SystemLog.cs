@@ -7,7 +7,8 @@ namespace RTLS.Api.Enums
     {
         RTLS,
         Trainer,
-        Configuration
+        Configuration,
+        User
     }
     
     public enum SystemLogItemEnum

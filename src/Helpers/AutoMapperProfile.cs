@@ -25,6 +25,8 @@ namespace RTLS.Api.Helpers
             CreateMap<BeaconGroupLocalAccessLevelModel, BeaconGroupLocalAccessLevel>();
             CreateMap<BeaconBeaconGroupModel, BeaconBeaconGroup>();
 
+            CreateMap<AccessLevelModel, AccessLevel>();
+
             CreateMap<GatewayModel, Gateway>();
             CreateMap<LocalModel, Local>();
             CreateMap<Local, LocalModel>();

@@ -17,7 +17,7 @@ namespace RTLS.Api.Licensing
 					return "beta";
 				case (int)DevelopmentStage.ReleaseCandidate:
 					return "RC";
-				case (int)DevelopmentStage.Release:
+				case (int)DevelopmentStage.PublicRelease:
 					return string.Empty;
 			}
 

@@ -193,7 +193,7 @@ namespace RTLS.Api.Services
                     else
                     {
                         item.Online = true;
-                        local = _databaseContext.Local.Include(i => i.CurrentAccessLevel).Where(w => w.Id == item.LocalId).First();
+                        local = _databaseContext.Local.Include(i => i.CurrentAccessLevel).Where(w => w.Id == item.LocalId).FirstOrDefault();
                         if (local == null)
                         {
                             hasException = true;

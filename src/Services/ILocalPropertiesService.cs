@@ -1,6 +1,5 @@
 using RTLS.Api.Entities;
 using RTLS.Api.Models;
-using RTLS.Api.Models.Maps;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

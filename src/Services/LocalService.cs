@@ -7,7 +7,6 @@ using RTLS.Api.Repositories;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Z.Expressions;
 
 namespace RTLS.Api.Services;
 

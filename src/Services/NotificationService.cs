@@ -82,9 +82,9 @@ namespace RTLS.Api.Services
                     var query1 = await _databaseContext.Notification.OrderByDescending(i => i.Id).Take(N).ToListAsync();
                     return query1;
                 }
-                var query = await _databaseContext.Notification.Where(w => w.Id < id).OrderByDescending(i => i.Id).Take(N).ToListAsync();
+                var queryAll = await _databaseContext.Notification.Where(w => w.Id < id).OrderByDescending(i => i.Id).Take(N).ToListAsync();
 
-                return query;
+                return queryAll;
             }
 
             var notifRemoved = new List<long>();
