@@ -174,7 +174,7 @@ namespace RTLS.Api.Licensing
 					}
 				}
 			}
-			catch (VeltebexInvalidLicenseKeyException)
+			catch (Exception e) when (e is VeltebexInvalidLicenseKeyException || e is PlatformNotSupportedException)
 			{
 			}
 
