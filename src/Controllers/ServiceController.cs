@@ -231,7 +231,7 @@ namespace RTLS.Api.Controllers
             // point because the segment is required.
             if (processName.Equals("rtls") || processName.Equals("trainer"))
             {
-                var result = await Task.FromResult(_rtlsService.IsRunningAsync(processName));
+                var result = await _rtlsService.IsRunningAsync(processName);
                 return Ok(result);
             }
             else

@@ -451,7 +451,8 @@ namespace RTLS.Api.Services
         /// </summary>
         public void CallTrainStart(int localPort, long trainId, string auth)
         {
-            using (var process = new Process())
+            // Not disposed here: disposing the Process would stop forwarding the trainer's output.
+            var process = new Process();
             {
                 process.StartInfo.FileName = "trainer.exe";
                 process.StartInfo.ArgumentList.Add(localPort.ToString());

@@ -7,12 +7,20 @@ using Microsoft.AspNetCore.Mvc.Testing;
 namespace RTLS.Api.Tests;
 
 /// <summary>
-/// The program as it starts, on a SQLite file of its own.
+/// The program as it starts, on a SQLite file of its own, with the engine stand-ins on the PATH.
 /// </summary>
 public class ApiFactory : WebApplicationFactory<Program>
 {
     private readonly string _database = Path.Combine(Path.GetTempPath(), $"rtls-tests-{Guid.NewGuid():N}.db");
     private bool _seeded;
+
+    static ApiFactory()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "engines")))
+            dir = Path.GetDirectoryName(dir);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "engines") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
