@@ -73,6 +73,9 @@ builder.Services.AddSwaggerGen(options => options.SwaggerDoc("v1", new OpenApiIn
 
 var app = builder.Build();
 
+// Broker certificate uploads are saved under ./mqttcerts.
+Directory.CreateDirectory("mqttcerts");
+
 using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<DatabaseContext>().Database.Migrate();
