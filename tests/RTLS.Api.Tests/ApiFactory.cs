@@ -58,6 +58,12 @@ public class ApiFactory : WebApplicationFactory<Program>
 
 public static class HttpClientExtensions
 {
+    /// <summary>
+    /// The ids of a listed array: the numbers themselves, or each item's property.
+    /// </summary>
+    public static long[] Ids(JsonElement list, string property = "id") =>
+        list.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Number ? e.GetInt64() : e.GetProperty(property).GetInt64()).ToArray();
+
     public static async Task<JsonElement> GetJsonAsync(this HttpClient client, string url)
     {
         var response = await client.GetAsync(url);

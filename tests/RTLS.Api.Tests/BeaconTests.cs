@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using static RTLS.Api.Tests.HttpClientExtensions;
 
 namespace RTLS.Api.Tests;
 
@@ -9,8 +10,6 @@ public class BeaconTests : IClassFixture<ApiFactory>
     private readonly ApiFactory _factory;
 
     public BeaconTests(ApiFactory factory) => _factory = factory;
-
-    private static long[] Ids(JsonElement list, string property = "id") => list.EnumerateArray().Select(e => e.GetProperty(property).GetInt64()).ToArray();
 
     [Fact]
     public async Task Tags_KeepMacsUpperCaseAlphanumeric_DeleteMarksRemoved()

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using static RTLS.Api.Tests.HttpClientExtensions;
 
 namespace RTLS.Api.Tests;
 
@@ -8,8 +9,6 @@ public class LocalTests : IClassFixture<ApiFactory>
     private readonly ApiFactory _factory;
 
     public LocalTests(ApiFactory factory) => _factory = factory;
-
-    private static long[] Ids(JsonElement list) => list.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Number ? e.GetInt64() : e.GetProperty("id").GetInt64()).ToArray();
 
     private static async Task<long> AddAsync(HttpClient client, object local) =>
         (await client.SendJsonAsync(HttpMethod.Post, "api/Local", local)).GetProperty("id").GetInt64();

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
+using static RTLS.Api.Tests.HttpClientExtensions;
 
 namespace RTLS.Api.Tests;
 
@@ -13,8 +14,6 @@ public class NotificationTests : IClassFixture<ApiFactory>
 
     private static async Task<long> AddAsync(HttpClient admin, string text) =>
         (await admin.SendJsonAsync(HttpMethod.Post, "api/Notification", new { notificationText = text, time = DateTime.Now, notificationType = 2 })).GetProperty("id").GetInt64();
-
-    private static long[] Ids(JsonElement list) => list.EnumerateArray().Select(n => n.GetProperty("id").GetInt64()).ToArray();
 
     [Fact]
     public async Task Notifications_AreStoredReadUnreadAndHidden()

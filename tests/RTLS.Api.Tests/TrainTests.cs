@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using RTLS.Api.Entities;
+using static RTLS.Api.Tests.HttpClientExtensions;
 
 namespace RTLS.Api.Tests;
 
@@ -21,8 +22,6 @@ public class TrainTests : IClassFixture<ApiFactory>
 
     private static async Task<long> AddRunAsync(HttpClient admin, string description, bool manual = false) =>
         (await admin.SendJsonAsync(HttpMethod.Post, "api/Train", new { description, gatewayTime = 1.5, predictTime = 2, filterWidth = 3, manual })).GetInt64();
-
-    private static long[] Ids(JsonElement list) => list.EnumerateArray().Select(e => e.GetProperty("id").GetInt64()).ToArray();
 
     [Fact]
     public async Task Runs_AreAddedChangedAndRemoved_StalledRunStoppedWhenListed()
