@@ -150,6 +150,8 @@ namespace RTLS.Api.Repositories
         public async Task RemoveAsync(long id)
         {
             var entity = await GetSingleByIdAsync(id);
+            if (entity == null)
+                return;
 
             // Deletes the row, unlike UserRepository.RemoveAsync, which only sets Removed.
             _databaseContext.Set<T>().Remove(entity);

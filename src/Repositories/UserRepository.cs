@@ -50,6 +50,8 @@ namespace RTLS.Api.Repositories
         public async Task RemoveAsync(long id)
         {
             var u = await _context.User.FindAsync(id);            
+            if (u == null)
+                return;
             
             u.Removed = true;
 

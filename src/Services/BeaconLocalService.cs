@@ -131,6 +131,8 @@ namespace RTLS.Api.Services
 
             foreach (var item in list)
             {
+                // Each reading is checked on its own, so an error in one does not drop the rest.
+                hasException = false;
                 Beacon beacon;
                 if (item.BeaconMac != null)
                 {
@@ -138,12 +140,12 @@ namespace RTLS.Api.Services
                     // digit is removed before the lookup. For example, "aa:bb-0c" becomes
                     // "AABB0C", so stored MACs must be in that compact upper-case form.
                     beacon = await _beaconRepository.GetSingleByConditionAsync(w => w.Mac == Regex.Replace(item.BeaconMac.ToUpper(), "(?![A-Z]|[0-9]).", string.Empty));
-                    item.BeaconId = beacon.Id;
+                    item.BeaconId = beacon?.Id ?? 0;
                 }
                 else
                 {
                     beacon = await _beaconRepository.GetSingleByIdAsync(item.BeaconId);
-                    item.BeaconMac = beacon.Mac;
+                    item.BeaconMac = beacon?.Mac;
                 }
                 // Starts at the lowest possible value so that any group level found replaces it.
                 // The loop keeps the highest level the tag's groups grant.
@@ -152,8 +154,8 @@ namespace RTLS.Api.Services
                 bool notifyRegularization = false;
 
                 // Readings for untracked beacons are skipped entirely. They produce no history, no
-                // notifications and no update message.
-                if (beacon.Tracked)
+                // notifications and no update message. An unknown beacon only adds to the message.
+                if (beacon == null || beacon.Tracked)
                 {
                     if (beacon == null)
                     {
@@ -162,7 +164,8 @@ namespace RTLS.Api.Services
                         {
                             exceptionMessage += ", ";
                         }
-                        exceptionMessage += $"Beacon Mac {item.BeaconMac.ToUpper()} not found in database";
+                        exceptionMessage += item.BeaconMac != null ? $"Beacon Mac {item.BeaconMac.ToUpper()} not found in database" : $"BeaconId {item.BeaconId} not found in database";
+                        continue;
                     }
 
                     Local local;
@@ -372,8 +375,6 @@ namespace RTLS.Api.Services
                                 Time = DateTime.Now
                             });
                         }
-
-                        hasException = false;
                     }
                 }
             }
@@ -468,7 +469,7 @@ namespace RTLS.Api.Services
             }else
             {
                 //Load only tracked beacons of BeaconsOnLocal
-                var beaconList = await _databaseContext.Beacon.Where(w => w.Tracked).ToListAsync();
+                var beaconList = await _databaseContext.Beacon.Where(w => w.Tracked && !w.Removed).ToListAsync();
 
                 // Without a filter, tracked tags that have no last-location row are listed as
                 // offline and authorized, stamped with the current time.
@@ -554,12 +555,12 @@ namespace RTLS.Api.Services
             }
 
 
-            // The query is ordered by descending id, so the first id below that minimum is the
-            // newest matching row before the period. If the period is empty, the newest matching
-            // row overall is used.
+            // The query is ordered by descending id, so the first id below that minimum that is
+            // not after the start is the newest matching row before the period, also when the
+            // period is empty.
             foreach (var item in queryResult)
             {
-                if (item.Id < lastOneBeforeStartId)
+                if (item.Id < lastOneBeforeStartId && item.Time <= startPeriod)
                 {
                     lastOneBeforeStart = item.Id;
                     break;
@@ -593,7 +594,7 @@ namespace RTLS.Api.Services
             {
                 Page = page,
                 RowsPerPage = rowsPerPage,
-                Pages = (rows / rowsPerPage) + 1,
+                Pages = (rows + rowsPerPage - 1) / rowsPerPage,
                 TotalRows = rows,
                 PageRows = resultList.Count,
                 Result = resultList

@@ -1,4 +1,5 @@
 using RTLS.Api.Entities;
+using RTLS.Api.Helpers;
 using RTLS.Api.Repositories;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -46,7 +47,7 @@ public class GatewayService : IGatewayService
 
     public async Task<Gateway> UpdateOnlineAsync(string mac, bool online)
     {
-        Gateway gatewayEntity = await GetByMacAsync(mac);
+        Gateway gatewayEntity = await GetByMacAsync(mac) ?? throw new AppException($"Gateway with MAC {mac} does not exists.");
         gatewayEntity.OnLine = online;
         Gateway gateway = await UpdateAsync(gatewayEntity);
         return gateway;

@@ -94,7 +94,7 @@ public class LocalService : ILocalService
         {
             return await _localRepository.GetAllByConditionZAsync(condition).ToListAsync();
         }
-        condition += (" && w.Removed == false");
+        condition = "(" + condition + ") && w.Removed == false";
         return await _localRepository.GetAllByConditionZAsync(condition).ToListAsync();
     }
 

@@ -160,10 +160,11 @@ namespace RTLS.Api.Services
                 await _notificationReadRepository.RemoveAsync(notificationRead.Id);
             }
 
+            // Sent as a one-item list, like every other notificationUpdate.
             var messageModel = new NotificationHubMessageModel()
             {
                 Subject = "notificationUpdate",
-                Content = notification
+                Content = new List<Notification> { notification }
             };
 
             await _notificationHub.Clients.All.SendAsync("OnMessage", messageModel);

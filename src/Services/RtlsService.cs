@@ -73,9 +73,9 @@ namespace RTLS.Api.Services
 
             try
             {
-                // Disposing the Process object only releases the handle; the started program keeps
-                // running after this block.
-                using (var process = new Process())
+                // Not disposed here: disposing the Process would close the pipes that the started
+                // program, which keeps running, writes its output to.
+                var process = new Process();
                 {
                     process.StartInfo = new ProcessStartInfo
                     {
@@ -129,6 +129,7 @@ namespace RTLS.Api.Services
                         // Kill(true) ends the whole process tree, so any child processes stop too.
                         process.Kill(true);
                         process.WaitForExit(3000);
+                        process.Dispose();
                     }
                     result = "Service stopped";
                 }

@@ -50,14 +50,13 @@ namespace RTLS.Api.Services
         public async Task<SystemLog> AddAsync(SystemLog entity)
         {
             // Placeholders of the form LOCATIONID followed by an Id are replaced with the local's
-            // name. Example: "LOCATIONID12" becomes the name of local 12. Because the replace is
-            // textual, LOCATIONID1 also matches the start of LOCATIONID12 if local 1 is handled
-            // first.
+            // name. Example: "LOCATIONID12" becomes the name of local 12. The replace is textual,
+            // so higher Ids go first and LOCATIONID1 cannot match the start of LOCATIONID12.
             if (entity.Description.Contains("Result by location"))
             {
                 var localList = await _localRepository.GetAllAsync();
 
-                foreach (var local in localList)
+                foreach (var local in localList.OrderByDescending(l => l.Id))
                 {
                     entity.Description = entity.Description.Replace("LOCATIONID" + local.Id.ToString(), local.Name);
                 }
@@ -118,7 +117,7 @@ namespace RTLS.Api.Services
             {
                 var localList = await _localRepository.GetAllAsync();
 
-                foreach (var local in localList)
+                foreach (var local in localList.OrderByDescending(l => l.Id))
                 {
                     entity.Description = entity.Description.Replace("LOCATIONID" + local.Id.ToString(), local.Name);
                 }
@@ -171,7 +170,7 @@ namespace RTLS.Api.Services
             {
                 Page = page,
                 RowsPerPage = rowsPerPage,
-                Pages = rows / rowsPerPage + 1,
+                Pages = (rows + rowsPerPage - 1) / rowsPerPage,
                 TotalRows = rows,
                 PageRows = paginatedList.Count,
                 Result = paginatedList

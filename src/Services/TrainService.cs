@@ -123,6 +123,8 @@ namespace RTLS.Api.Services
         public async Task<bool> MarkAsRemoved(long trainId)
         {
             var train = await _trainRepository.GetSingleByIdAsync(trainId);
+            if (train == null)
+                throw new AppException("Train not found");
             train.Removed = true;
             await _trainRepository.UpdateAsync(train);
             return true;
@@ -213,8 +215,9 @@ namespace RTLS.Api.Services
                 }
 
 
-            // Broker settings are read from the settings row with id 1.
-            var parameters = await _parameterRepository.GetSingleByIdAsync(1);
+            // Broker settings are read from the settings row with id 1; with no row yet, they are
+            // the defaults of a new one.
+            var parameters = await _parameterRepository.GetSingleByIdAsync(1) ?? new Settings();
             var model = new TrainStartModel
             {
                 TrainId = trainId,
@@ -482,7 +485,8 @@ namespace RTLS.Api.Services
             if (model.Message.Contains("Result by location"))
             {
                 var locals = await _localRepository.GetAllAsync();
-                foreach (var local in locals)
+                // Higher ids first, so that LOCATIONID1 cannot match the start of LOCATIONID12.
+                foreach (var local in locals.OrderByDescending(l => l.Id))
                 {
                     model.Message = model.Message.Replace("LOCATIONID" + local.Id, local.Name);
                 }

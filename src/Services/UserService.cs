@@ -104,10 +104,10 @@ namespace RTLS.Api.Services
             if (user == null)
                 throw new AppException("User not found");
 
-            // Throws when the target is the only active admin and the request does not set Role to
-            // "admin"; a blank Role counts as not admin.
+            // Throws when the target is the only active admin and the request sets Role to anything
+            // but "admin"; a blank Role keeps the stored role below.
             bool check = await CheckIfOnlyAdmin(user.Id);
-            if (userParam.Role != "admin" & check)
+            if (!string.IsNullOrWhiteSpace(userParam.Role) && userParam.Role != "admin" & check)
                 throw new AppException("Can't remove last Admin");
 
             // update username if it has changed
@@ -140,7 +140,9 @@ namespace RTLS.Api.Services
             if (!string.IsNullOrWhiteSpace(userParam.Role))
                 user.Role = userParam.Role;
 
-            // Updating a soft-removed user brings it back.
+            // Updating a soft-removed user brings it back, unless an active account took its name.
+            if (user.Removed && await _userRepository.GetByUsernameAsync(user.Username, false) != null)
+                throw new AppException("Username " + user.Username + " is already taken");
             user.Removed = false;
 
             await _userRepository.UpdateAsync(user);
@@ -200,7 +202,7 @@ namespace RTLS.Api.Services
         {
 
             var user = await _userRepository.GetByIdAsync(id);
-            if (user.Role != "admin")
+            if (user.Role != "admin" || user.Removed)
                 return false;
 
             // The cast holds because the repository returns a List.

@@ -2,7 +2,9 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
 
 namespace RTLS.Api.Tests;
 
@@ -47,6 +49,23 @@ public class ApiFactory : WebApplicationFactory<Program>
             await client.SeedAreaAsync();
         _seeded = true;
         return client;
+    }
+
+    /// <summary>
+    /// Connects to the SignalR hub and collects every "OnMessage" that it pushes.
+    /// </summary>
+    public async Task<HubConnection> ListenAsync(List<JsonElement> received)
+    {
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(Server.BaseAddress, "notificationHub"), options =>
+            {
+                options.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                options.Transports = HttpTransportType.LongPolling;
+            })
+            .Build();
+        connection.On<JsonElement>("OnMessage", message => { lock (received) received.Add(message); });
+        await connection.StartAsync();
+        return connection;
     }
 
     protected override void Dispose(bool disposing)

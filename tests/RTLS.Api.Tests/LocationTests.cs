@@ -71,13 +71,18 @@ public class LocationTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task Report_ToAnUnknownAreaIs400()
+    public async Task Report_ToAnUnknownAreaOrOfAnUnknownTagIs400_TheOtherReadingsKept()
     {
         var admin = await _factory.SignInSeededAsync();
         var tag = await admin.AddBeaconAsync("Lost", "C3C3C3C3C3C3");
         var response = await admin.PostAsync($"api/BeaconLocal?beaconId={tag}&localId=9999", null);
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Equal("LocalId 9999 not found in database", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+
+        var batch = await admin.PostAsJsonAsync("api/Service/locationlist", new[] { new { beaconMac = "0C0C0C0C0C0C", localId = 1 }, new { beaconMac = "C3C3C3C3C3C3", localId = 1 } });
+        Assert.Equal(HttpStatusCode.BadRequest, batch.StatusCode);
+        Assert.Equal("Beacon Mac 0C0C0C0C0C0C not found in database", (await batch.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+        Assert.Equal(1, (await CurrentAsync(admin, tag)).GetProperty("localId").GetInt64());
     }
 
     [Fact]
@@ -110,6 +115,8 @@ public class LocationTests : IClassFixture<ApiFactory>
         Assert.Equal(new[] { "Offline", "Yard" }, page.GetProperty("result").EnumerateArray().Select(r => r.GetProperty("localName").GetString()));
         var online = await admin.GetJsonAsync($"api/BeaconLocal/beaconhistory/{tag}/1/10/-1/1/2000-01-01/2100-01-01");
         Assert.Equal(2, online.GetProperty("totalRows").GetInt32());
+        var beforeAll = await admin.GetJsonAsync($"api/BeaconLocal/beaconhistory/{tag}/1/10/-1/0/2000-01-01/2001-01-01");
+        Assert.Equal(0, beforeAll.GetProperty("totalRows").GetInt32());
 
         var period = await admin.GetJsonAsync($"api/BeaconLocal/byPeriod?beaconId={tag}&startPeriod=2000-01-01&endPeriod=2100-01-01");
         Assert.Equal(new[] { "Hall", "Yard", "Offline", "Offline" }, period.EnumerateArray().Select(r => r.GetProperty("localName").GetString()));

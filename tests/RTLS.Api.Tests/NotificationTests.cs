@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using static RTLS.Api.Tests.HttpClientExtensions;
 
@@ -47,27 +46,24 @@ public class NotificationTests : IClassFixture<ApiFactory>
     {
         var admin = await _factory.SignInAsync();
         var received = new List<JsonElement>();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(_factory.Server.BaseAddress, "notificationHub"), options =>
-            {
-                options.HttpMessageHandlerFactory = _ => _factory.Server.CreateHandler();
-                options.Transports = HttpTransportType.LongPolling;
-            })
-            .Build();
-        connection.On<JsonElement>("OnMessage", message => { lock (received) received.Add(message); });
-        await connection.StartAsync();
+        var connection = await _factory.ListenAsync(received);
 
-        await AddAsync(admin, "Pushed");
+        var id = await AddAsync(admin, "Pushed");
+        await admin.SendJsonAsync(HttpMethod.Post, $"api/Notification/markasunread/{id}");
         await connection.InvokeAsync("Send", "hello");
-        for (var i = 0; i < 50 && received.Count < 2; i++)
+        for (var i = 0; i < 50 && received.Count < 3; i++)
             await Task.Delay(100);
         await connection.DisposeAsync();
 
         lock (received)
         {
-            var update = Assert.Single(received, m => m.ValueKind == JsonValueKind.Object);
-            Assert.Equal("notificationUpdate", update.GetProperty("subject").GetString());
-            Assert.Equal("Pushed", update.GetProperty("content")[0].GetProperty("notificationText").GetString());
+            var updates = received.Where(m => m.ValueKind == JsonValueKind.Object).ToArray();
+            Assert.Equal(2, updates.Length);
+            foreach (var update in updates)
+            {
+                Assert.Equal("notificationUpdate", update.GetProperty("subject").GetString());
+                Assert.Equal("Pushed", update.GetProperty("content")[0].GetProperty("notificationText").GetString());
+            }
             Assert.Contains(received, m => m.ValueKind == JsonValueKind.String && m.GetString() == "hello");
         }
     }

@@ -119,6 +119,31 @@ public class TrainTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task ResultsByLocation_NameEachArea_AlsoWhereIdsShareAPrefix()
+    {
+        var admin = await AdminAsync();
+        long area = 0;
+        var name = "";
+        for (var i = 0; area < 10; i++)
+        {
+            name = $"Spot {i}";
+            area = (await admin.SendJsonAsync(HttpMethod.Post, "api/Local", new { name, currentAccessLevelId = 1 })).GetProperty("id").GetInt64();
+        }
+        var text = $"Result by location LOCATIONID1 LOCATIONID{area}";
+        var received = new List<JsonElement>();
+        var connection = await _factory.ListenAsync(received);
+
+        await admin.SendJsonAsync(HttpMethod.Post, "api/Train/executionprogress", new { trainId = 1, step = 1, totalSteps = 1, message = text });
+        var log = await admin.SendJsonAsync(HttpMethod.Post, "api/Train/log", new { description = text, type = "Info" });
+        Assert.Equal($"Result by location Hall {name}", log.GetProperty("description").GetString());
+        for (var i = 0; i < 50 && received.Count < 1; i++)
+            await Task.Delay(100);
+        await connection.DisposeAsync();
+        lock (received)
+            Assert.Equal($"Result by location Hall {name}", Assert.Single(received).GetProperty("content").GetProperty("message").GetString());
+    }
+
+    [Fact]
     public async Task SwitchingTheModel_MovesSettingsGatewayOrderAndMapIndexes()
     {
         var admin = await AdminAsync();
