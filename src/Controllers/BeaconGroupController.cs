@@ -227,6 +227,10 @@ namespace RTLS.Api.Controllers
             // The link is read before removal so its beacon and group names can still go into the
             // log entry.
             var bbg = await _beaconGroupService.GetBeaconBeaconGroupByIdAsync(id);
+            if (bbg == null)
+            {
+                return BadRequest($"BeaconBeaconGroup {id} does not exists.");
+            }
             // The log is written before the link is removed, as in DeleteBeaconGroup.
             long userId = long.Parse((HttpContext.User.Identity as System.Security.Claims.ClaimsIdentity).Name);
             await _logService.AddAsync(new SystemLog()

@@ -125,7 +125,7 @@ namespace RTLS.Api.Controllers
                     SystemLogItem = SystemLogItemEnum.Beacon,
                     UserId = userId,
                     SystemLogCategory = SystemLogCategoryEnum.RTLS,
-                    SystemLogType = (SystemLogTypeEnum)System.Enum.Parse(typeof(SystemLogTypeEnum), systemLog.Type, true)
+                    SystemLogType = System.Enum.TryParse(systemLog.Type, true, out SystemLogTypeEnum type) ? type : throw new AppException($"Log type {systemLog.Type} is unknown.")
                 });
                 return Ok(result);
             }

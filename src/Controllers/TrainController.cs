@@ -80,9 +80,12 @@ namespace RTLS.Api.Controllers
             // any log entry or update.
             var userId = long.Parse((HttpContext.User.Identity as ClaimsIdentity).Name);
 
-            // The audit entry is written before the update. If UpdateAsync then throws, the log
-            // still records a change that did not happen. The model is serialized twice with
-            // System.Text.Json, once into the text and once as NewConfigValue.
+            // Returns whatever id the service reports, not necessarily the route id.
+            var id_train = await _trainService.UpdateAsync(_mapper.Map<Train>(model));
+
+            // The audit entry is written after the update, so an update that throws logs nothing.
+            // The model is serialized twice with System.Text.Json, once into the text and once as
+            // NewConfigValue.
             await _systemLogService.AddAsync(new SystemLog()
             {
                 Description = "Training " + model.Description + " modified to " + System.Text.Json.JsonSerializer.Serialize(model) + ".",
@@ -93,8 +96,6 @@ namespace RTLS.Api.Controllers
                 NewConfigValue = System.Text.Json.JsonSerializer.Serialize(model)
             });
 
-            // Returns whatever id the service reports, not necessarily the route id.
-            var id_train = await _trainService.UpdateAsync(_mapper.Map<Train>(model));
             return Ok(id_train);
         }
 
@@ -110,8 +111,7 @@ namespace RTLS.Api.Controllers
         {
             var userId = long.Parse((HttpContext.User.Identity as ClaimsIdentity).Name);
 
-            // This follows the same log-then-act order as PutTrain. The entry is kept even if
-            // AddAsync fails.
+            // The entry is written before AddAsync and is kept even if AddAsync fails.
             await _systemLogService.AddAsync(new SystemLog()
             {
                 Description = "Training " + model.Description + " added as " + System.Text.Json.JsonSerializer.Serialize(model) + ".",
@@ -138,8 +138,11 @@ namespace RTLS.Api.Controllers
         {
             var userId = long.Parse((HttpContext.User.Identity as ClaimsIdentity).Name);
 
-            // Logged before the removal. MarkAsRemoved suggests a flag rather than a row deletion,
-            // so the id can still appear in other queries.
+            // MarkAsRemoved suggests a flag rather than a row deletion, so the id can still appear
+            // in other queries.
+            var result = await _trainService.MarkAsRemoved(id);
+
+            // Logged after the removal, so an unknown id logs nothing.
             await _systemLogService.AddAsync(new SystemLog()
             {
                 Description = "Training id " + id + " removed.",
@@ -150,7 +153,6 @@ namespace RTLS.Api.Controllers
                 NewConfigValue = id.ToString()
             });
 
-            var result = await _trainService.MarkAsRemoved(id);
             return Ok(result);
         }
 
@@ -212,9 +214,10 @@ namespace RTLS.Api.Controllers
             {
                 var userId = long.Parse((HttpContext.User.Identity as ClaimsIdentity).Name);
 
-                // The switch is logged before SwitchCurrentTrain runs. An AppException from the
-                // switch still returns 400, but the log entry stays. No NewConfigValue is stored
-                // here.
+                var result = await _trainService.SwitchCurrentTrain(trainId);
+
+                // The switch is logged after SwitchCurrentTrain runs, so an AppException from the
+                // switch returns 400 with no log entry. No NewConfigValue is stored here.
                 await _systemLogService.AddAsync(new SystemLog()
                 {
                     Description = "Current training in use switched to id " + trainId + ".",
@@ -224,7 +227,6 @@ namespace RTLS.Api.Controllers
                     SystemLogItem = SystemLogItemEnum.Training
                 });
 
-                var result = await _trainService.SwitchCurrentTrain(trainId);
                 return Ok(result);
             }
             catch (AppException ex)
@@ -382,21 +384,19 @@ namespace RTLS.Api.Controllers
             try
             {
                 // An "Error" log from the trainer also marks its training as failed. The
-                // comparison is exact and case-sensitive, while the later enum parse ignores case,
-                // so "error" is logged without the failure being marked.
-                if (systemLog.Type == "Error")
+                // comparison ignores case, as the later enum parse does.
+                if (string.Equals(systemLog.Type, "Error", System.StringComparison.OrdinalIgnoreCase))
                 {
                     char[] delimiterChars = { '\n', ':' };
-                    // The description must carry the training id as the second piece after
-                    // splitting on newline or colon. For example, "Training:42\ncrash" splits into
-                    // ["Training", "42", "crash"], which gives 42. A missing piece throws
-                    // IndexOutOfRangeException and a non-numeric piece throws FormatException.
-                    // Neither is caught as an AppException.
+                    // The description carries the training id as the second piece after splitting
+                    // on newline or colon. For example, "Training:42\ncrash" splits into
+                    // ["Training", "42", "crash"], which gives 42. Without such a piece the error
+                    // is only logged.
                     string[] words = systemLog.Description.Split(delimiterChars);
                     // The id is parsed as int while the rest of the controller uses long, so ids
                     // above int.MaxValue will not parse.
-                    int trainId = int.Parse(words[1]);
-                    await _trainService.TrainEndFailed(trainId);
+                    if (words.Length > 1 && int.TryParse(words[1], out int trainId))
+                        await _trainService.TrainEndFailed(trainId);
                 }
 
 
@@ -405,14 +405,14 @@ namespace RTLS.Api.Controllers
                 // nothing is logged.
                 var userId = long.Parse((HttpContext.User.Identity as ClaimsIdentity).Name);
                 // Category Trainer and item Training are fixed here. The type name must match
-                // SystemLogTypeEnum, ignoring case, or Enum.Parse throws ArgumentException.
+                // SystemLogTypeEnum, ignoring case, or the log is refused with 400.
                 var result = await _systemLogService.AddAsync(new SystemLog()
                 {
                     Description = systemLog.Description,
                     UserId = userId,
                     SystemLogItem = SystemLogItemEnum.Training,
                     SystemLogCategory = SystemLogCategoryEnum.Trainer,
-                    SystemLogType = (SystemLogTypeEnum)System.Enum.Parse(typeof(SystemLogTypeEnum), systemLog.Type, true)
+                    SystemLogType = System.Enum.TryParse(systemLog.Type, true, out SystemLogTypeEnum type) ? type : throw new AppException($"Log type {systemLog.Type} is unknown.")
                 });
                 return Ok(result);
             }

@@ -94,20 +94,21 @@ namespace RTLS.Api.Controllers
             var user = _mapper.Map<User>(model);
             // The acting admin's id comes from the Name claim set at sign-in.
             long userId = long.Parse((HttpContext.User.Identity as ClaimsIdentity).Name);
-            // The log entry is written before the create call, so it also exists when creation
-            // fails with an AppException.
-            await _logService.AddAsync(new SystemLog
-            {
-                Description = "User " + user.Username + " added as " + JsonSerializer.Serialize(user) + ".",
-                SystemLogCategory = SystemLogCategoryEnum.Configuration,
-                SystemLogType = SystemLogTypeEnum.Info,
-                UserId = userId,
-                SystemLogItem = SystemLogItemEnum.User,
-                NewConfigValue = JsonSerializer.Serialize(user)
-            });
             try
             {
+                // The user is serialized before the create call, which stores the hash and salt on
+                // it, and the entry is written only once the account exists.
+                var newConfigValue = JsonSerializer.Serialize(user);
                 var iUser = await _userService.CreateAsync(user, model.Password);
+                await _logService.AddAsync(new SystemLog
+                {
+                    Description = "User " + user.Username + " added as " + newConfigValue + ".",
+                    SystemLogCategory = SystemLogCategoryEnum.Configuration,
+                    SystemLogType = SystemLogTypeEnum.Info,
+                    UserId = userId,
+                    SystemLogItem = SystemLogItemEnum.User,
+                    NewConfigValue = newConfigValue
+                });
                 // Credential fields and the stored token are cleared so they never appear in the
                 // response.
                 iUser.PasswordHash = null;
@@ -145,9 +146,11 @@ namespace RTLS.Api.Controllers
         [Authorize(Roles = RoleType.AdminRoleName)]
         public async Task<IActionResult> GetUser(int id)
         {
-            // A missing user here leads to a null dereference on the next line rather than a
-            // BadRequest.
             var user = await _userService.GetByIdAsync(id);
+            if (user == null)
+            {
+                return BadRequest(new ErrorResultModel<string>("UserId is incorrect"));
+            }
             user.PasswordHash = null;
             user.PasswordSalt = null;
             user.Token = null;
@@ -189,9 +192,9 @@ namespace RTLS.Api.Controllers
                     SystemLogItem = SystemLogItemEnum.User,
                     NewConfigValue = JsonSerializer.Serialize(editedUser)
                 });
-                // The response is the result of GetUser wrapped again in Ok, not a bare User.
+                // The response is the result of GetUser: the User without hash, salt and token.
                 IActionResult userRes = await GetUser(id);
-                return Ok(userRes);
+                return userRes;
             }
             catch (AppException ex)
             {
@@ -244,7 +247,7 @@ namespace RTLS.Api.Controllers
                     NewConfigValue = JsonSerializer.Serialize(updatedUser)
                 });
                 IActionResult userRes = await GetUser(id);
-                return Ok(userRes);
+                return userRes;
             }
             catch (AppException ex)
             {
@@ -294,7 +297,7 @@ namespace RTLS.Api.Controllers
                     NewConfigValue = JsonSerializer.Serialize(updatedUser)
                 });
                 IActionResult userRes = await GetUser(id);
-                return Ok(userRes);
+                return userRes;
             }
             catch (AppException ex)
             {

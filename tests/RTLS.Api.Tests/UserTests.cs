@@ -72,7 +72,8 @@ public class UserTests : IClassFixture<ApiFactory>
         var wrong = await user.PutAsJsonAsync($"api/User/{id}", new { username = "own", currentPassword = "bad", password = "changed" });
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
 
-        await user.SendJsonAsync(HttpMethod.Put, $"api/User/{id}", new { username = "own", currentPassword = "secret", password = "changed", firstName = "Bea" });
+        var changed = await user.SendJsonAsync(HttpMethod.Put, $"api/User/{id}", new { username = "own", currentPassword = "secret", password = "changed", firstName = "Bea" });
+        Assert.Equal("Bea", changed.GetProperty("firstName").GetString());
         await _factory.SignInAsync("own", "changed");
         Assert.Equal("Bea", (await admin.GetJsonAsync($"api/User/{id}")).GetProperty("firstName").GetString());
     }
@@ -83,10 +84,16 @@ public class UserTests : IClassFixture<ApiFactory>
         var admin = await _factory.SignInAsync();
         var id = (await admin.SendJsonAsync(HttpMethod.Post, "api/User/register", NewUser("promoted"))).GetProperty("id").GetInt64();
 
-        await admin.SendJsonAsync(HttpMethod.Put, $"api/User/promoteAdmin/{id}");
+        Assert.Equal("admin", (await admin.SendJsonAsync(HttpMethod.Put, $"api/User/promoteAdmin/{id}")).GetProperty("role").GetString());
         Assert.Equal("admin", (await admin.GetJsonAsync($"api/User/{id}")).GetProperty("role").GetString());
-        await admin.SendJsonAsync(HttpMethod.Put, $"api/User/demoteAdmin/{id}");
+        Assert.Equal("user", (await admin.SendJsonAsync(HttpMethod.Put, $"api/User/demoteAdmin/{id}")).GetProperty("role").GetString());
         Assert.Equal("user", (await admin.GetJsonAsync($"api/User/{id}")).GetProperty("role").GetString());
+
+        // A removed user whose name was taken again is not brought back by a promotion.
+        await admin.SendJsonAsync(HttpMethod.Delete, $"api/User/{id}");
+        await admin.SendJsonAsync(HttpMethod.Post, "api/User/register", NewUser("promoted"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsync($"api/User/promoteAdmin/{id}", null)).StatusCode);
+        Assert.Single((await admin.GetJsonAsync("api/User")).EnumerateArray(), u => u.GetProperty("username").GetString() == "promoted");
 
         var last = await admin.PutAsync("api/User/demoteAdmin/1", null);
         Assert.Equal(HttpStatusCode.BadRequest, last.StatusCode);
