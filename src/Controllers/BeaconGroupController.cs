@@ -154,8 +154,8 @@ namespace RTLS.Api.Controllers
         [Authorize]
         public async Task<IActionResult> GetBeaconGroupByNotBeacon(long id)
         {
-            var beaconbeacongroup = await _beaconGroupService.GetBeaconGroupByNotBeaconAsync(id);
-            return Ok(beaconbeacongroup);
+            var beaconGroups = await _beaconGroupService.GetBeaconGroupByNotBeaconAsync(id);
+            return Ok(beaconGroups);
         }
 
         [HttpGet("beaconbeacongroup/beacongroup/{beaconGroupId}")]
@@ -176,8 +176,8 @@ namespace RTLS.Api.Controllers
         [Authorize]
         public async Task<ActionResult> GetBeaconBeaconGroupByNotId(long beaconGroupId)
         {
-            var beacon = await _beaconGroupService.GetBeaconByNotBeaconGroupAsync(beaconGroupId);
-            return Ok(beacon);
+            var beacons = await _beaconGroupService.GetBeaconByNotBeaconGroupAsync(beaconGroupId);
+            return Ok(beacons);
         }
 
         [HttpPost("beaconbeacongroup")]

@@ -58,8 +58,8 @@ namespace RTLS.Api.Controllers
         [Authorize]
         public async Task<IActionResult> GetLocations()
         {
-            var parameters = await _beaconLocalService.GetAllAsync();
-            return Ok(parameters);
+            var locations = await _beaconLocalService.GetAllAsync();
+            return Ok(locations);
         }
 
         [HttpGet("byPeriod")]

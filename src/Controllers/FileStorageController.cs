@@ -29,8 +29,8 @@ namespace RTLS.Api.Controllers
         [Authorize]
         public async Task<IActionResult> GetFileStorage()
         {
-            var beacons = await _fileStorageService.GetAllAsync();
-            return Ok(beacons);
+            var fileStorages = await _fileStorageService.GetAllAsync();
+            return Ok(fileStorages);
         }
 
         [HttpGet("{id}")]
@@ -38,8 +38,8 @@ namespace RTLS.Api.Controllers
         [Authorize]
         public async Task<IActionResult> GetFileStorage(long id)
         {
-            var beacon = await _fileStorageService.GetByIdAsync(id);
-            return Ok(beacon);
+            var fileStorage = await _fileStorageService.GetByIdAsync(id);
+            return Ok(fileStorage);
         }
 
         [HttpPost]
@@ -48,9 +48,9 @@ namespace RTLS.Api.Controllers
         public async Task<IActionResult> PostFileStorage([FromForm] FileStorageUploadModel model)
         {
             // The upload is passed to the service as a form model, file included.
-            var beaconResult = await _fileStorageService.AddAsync(model);
+            var fileStorageResult = await _fileStorageService.AddAsync(model);
 
-            return Ok(beaconResult);
+            return Ok(fileStorageResult);
         }
 
         [HttpDelete("{id}")]

@@ -32,8 +32,8 @@ namespace RTLS.Api.Controllers
         [Authorize]
         public async Task<IActionResult> GetGateway(long id)
         {
-            var beacon = await _gatewayService.GetByIdAsync(id);
-            return Ok(beacon);
+            var gateway = await _gatewayService.GetByIdAsync(id);
+            return Ok(gateway);
         }
 
         [HttpPut("{id}")]

@@ -184,12 +184,12 @@ namespace RTLS.Api.Controllers
             // Each entry's User is cleared of email, password hash, salt and token before the
             // response is sent. This assumes every entry has its User loaded, since a null User
             // would throw here.
-            foreach (SystemLog list2 in (IEnumerable<SystemLog>)list.Result)
+            foreach (SystemLog systemLog in (IEnumerable<SystemLog>)list.Result)
             {
-                list2.User.Email = null;
-                list2.User.PasswordHash = null;
-                list2.User.PasswordSalt = null;
-                list2.User.Token = null;
+                systemLog.User.Email = null;
+                systemLog.User.PasswordHash = null;
+                systemLog.User.PasswordSalt = null;
+                systemLog.User.Token = null;
             }
             return Ok(list);
         }

@@ -529,7 +529,7 @@ namespace RTLS.Api.Services
         /// </summary>
         public async Task<PaginatedListModel> GetFilteredPaginatedListBeaconLocalHistory(long beaconId, int page, int rowsPerPage, int environmentFilter, int intStatusFilter, DateTime startPeriod, DateTime endPeriod)
         {
-            long lastOneBeforeStartId = int.MaxValue;
+            long firstInPeriodId = int.MaxValue;
             var lastOneBeforeStart = -1L;
 
             // The end of the period is capped at the present.
@@ -548,9 +548,9 @@ namespace RTLS.Api.Services
             // empty.
             foreach (var item in listInPeriod)
             {
-                if (item.Id < lastOneBeforeStartId)
+                if (item.Id < firstInPeriodId)
                 {
-                    lastOneBeforeStartId = item.Id;
+                    firstInPeriodId = item.Id;
                 }
             }
 
@@ -560,7 +560,7 @@ namespace RTLS.Api.Services
             // period is empty.
             foreach (var item in queryResult)
             {
-                if (item.Id < lastOneBeforeStartId && item.Time <= startPeriod)
+                if (item.Id < firstInPeriodId && item.Time <= startPeriod)
                 {
                     lastOneBeforeStart = item.Id;
                     break;
