@@ -300,7 +300,7 @@ namespace RTLS.Api.Controllers
             }
 
             // The updated entity is not returned; the response is always an empty 200.
-            var beacon = await _beaconGroupService.UpdateBeaconGroupLocalAccessLevelAsync(_mapper.Map<BeaconGroupLocalAccessLevel>(model));
+            await _beaconGroupService.UpdateBeaconGroupLocalAccessLevelAsync(_mapper.Map<BeaconGroupLocalAccessLevel>(model));
             return Ok();
         }
 

@@ -145,8 +145,6 @@ namespace RTLS.Api.Controllers
         [Authorize(Roles = "admin")]
         public async Task<ActionResult> PostServiceStart(string path)
         {
-            // The identity read here is not used further in this action.
-            ClaimsIdentity identity = HttpContext.User.Identity as ClaimsIdentity;
             // The caller's own Authorization header is forwarded unchanged so the started process
             // can call back into this API as the same user. It is null when the header is absent.
             var token = (string)HttpContext.Request.Headers["Authorization"];

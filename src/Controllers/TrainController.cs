@@ -433,8 +433,6 @@ namespace RTLS.Api.Controllers
         [Authorize(Roles = "admin")]
         public ActionResult PostTrainStart(long trainId)
         {
-            // The identity read here is not used further in this action.
-            ClaimsIdentity identity = HttpContext.User.Identity as ClaimsIdentity;
             // The caller's bearer header and the local port are forwarded so the trainer can call
             // back into this API as the same user.
             var token = (string)HttpContext.Request.Headers["Authorization"];

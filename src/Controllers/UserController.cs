@@ -193,8 +193,7 @@ namespace RTLS.Api.Controllers
                     NewConfigValue = JsonSerializer.Serialize(editedUser)
                 });
                 // The response is the result of GetUser: the User without hash, salt and token.
-                IActionResult userRes = await GetUser(id);
-                return userRes;
+                return await GetUser(id);
             }
             catch (AppException ex)
             {
@@ -246,8 +245,7 @@ namespace RTLS.Api.Controllers
                     SystemLogItem = SystemLogItemEnum.User,
                     NewConfigValue = JsonSerializer.Serialize(updatedUser)
                 });
-                IActionResult userRes = await GetUser(id);
-                return userRes;
+                return await GetUser(id);
             }
             catch (AppException ex)
             {
@@ -296,8 +294,7 @@ namespace RTLS.Api.Controllers
                     SystemLogItem = SystemLogItemEnum.User,
                     NewConfigValue = JsonSerializer.Serialize(updatedUser)
                 });
-                IActionResult userRes = await GetUser(id);
-                return userRes;
+                return await GetUser(id);
             }
             catch (AppException ex)
             {

@@ -58,7 +58,6 @@ namespace RTLS.Api.Entities
             modelBuilder.Entity<Train>().Property(e => e.StartTime).HasConversion<DateTime>();
             modelBuilder.Entity<Train>().Property(e => e.EndTime).HasConversion<DateTime>();
             modelBuilder.Entity<Train>().Property(e => e.Accuracy).HasConversion<double>();
-            modelBuilder.Entity<Train>().Property(e => e.Accuracy).HasConversion<double>();
             modelBuilder.Entity<Train>().Property(e => e.GatewayTime).HasConversion<double>();
             modelBuilder.Entity<Train>().Property(e => e.FilterWidth).HasConversion<double>();
             modelBuilder.Entity<Train>().Property(e => e.PredictTime).HasConversion<double>();
